@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -101,7 +102,7 @@ internal static class GlobalNudge
 
                     GetWindowThreadProcessId(fgHwnd, out uint pid);
                     // Keys aimed at other processes' windows are always passed on untouched.
-                    if ((int)pid != Environment.ProcessId)
+                    if ((int)pid != Process.GetCurrentProcess().Id)
                         return CallNextHookEx(_hook, nCode, wParam, lParam);
 
                     // FromHandle returns null for windows that are not WinForms controls, so the

@@ -184,6 +184,7 @@ namespace FileCompareGui
                 lblVol, cboVolumes,
                 chkIncludeHidden, chkIncludeEsp, chkCompress, chkDryRun,
                 btnStart, btnCancel,
+                prgActivity,
                 txtLog
             });
 
@@ -774,6 +775,22 @@ namespace FileCompareGui
             public string Letter { get; set; } = "";
             public string FileSystem { get; set; } = "";
             public string Label { get; set; } = "";
+        }
+
+        public sealed class PhysicalDiskInfo
+        {
+            public PhysicalDiskInfo(int index, string model, long sizeBytes)
+            {
+                Index = index;
+                Model = model;
+                SizeBytes = sizeBytes;
+            }
+
+            public string Friendly => $"{Model}  ({SizeBytes / (1024.0 * 1024 * 1024):0.0} GB)";
+            public override string ToString() => $"#{Index}  {Friendly}";
+            public int Index { get; }
+            public string Model { get; }
+            public long SizeBytes { get; }
         }
 
         /// <summary>
