@@ -30,10 +30,13 @@ public class ArchiveWizardFormTests : IClassFixture<DiskImage>
     public void ListsTheImageDiskAndItsFirstVolume()
     {
         using var form = OpenOnImage();
-        Assert.DoesNotContain(Find<ComboBox>(form, "cboDisks").Items.Cast<ArchiveWizardForm.PhysicalDiskInfo>(), d => d.Index == 0);
+        var disks = Find<ComboBox>(form, "cboDisks").Items.Cast<ArchiveWizardForm.PhysicalDiskInfo>().ToList();
+        Assert.DoesNotContain(disks, d => d.Index == 0);
+        Assert.Contains(disks, d => d.Index < 0 && d.Model == "Optical/virtual source " + _image.DiscMount);
         var volume = (ArchiveWizardForm.LogicalVolumeInfo)Find<ComboBox>(form, "cboVolumes").SelectedItem;
         Assert.Equal(_image.DataMount, volume.Letter);
         Assert.Equal("DATA", volume.Label);
+        Assert.True(Find<ProgressBar>(form, "prgActivity").Visible);
     }
 
     private string Archive(bool hidden, bool esp, bool compress = false, bool dry = false)
@@ -64,7 +67,7 @@ public class ArchiveWizardFormTests : IClassFixture<DiskImage>
         int index;
         using (var form = OpenOnImage()) index = ((ArchiveWizardForm.PhysicalDiskInfo)Find<ComboBox>(form, "cboDisks").SelectedItem).Index;
         string drive = "/PhysicalDrive" + index;
-        DiskImage.Shell($"ln -s {_image.Device} {drive}");
+        DiskImage.Shell($"ln -sfn {_image.Device} {drive}");
         try
         {
             using var zip = ZipFile.OpenRead(Archive(hidden: true, esp: true, compress: true));

@@ -4,13 +4,16 @@ using System.IO;
 
 /// <summary>
 /// A 64 MiB disk image on a loop device with two mounted ext4 partitions: "data" holding a.txt,
-/// docs/b.txt and the dot-file .hidden, "esp" holding EFI/BOOT/BOOTX64.EFI. Needs root.
+/// docs/b.txt and the dot-file .hidden, "esp" holding EFI/BOOT/BOOTX64.EFI; beside it a read-only
+/// ext4 image mounted at "cd", as a mounted disc image. Needs root.
 /// </summary>
 public sealed class DiskImage : IDisposable
 {
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "fcg-" + Guid.NewGuid().ToString("N"));
     public string Device { get; }
+    public string Disc { get; }
     public string DataMount => Path.Combine(Root, "data");
+    public string DiscMount => Path.Combine(Root, "cd");
 
     public DiskImage()
     {
@@ -23,9 +26,11 @@ mount ${{dev}}p1 data; mount ${{dev}}p2 esp
 mkdir -p data/docs esp/EFI/BOOT
 echo a > data/a.txt; echo b > data/docs/b.txt; echo h > data/.hidden; echo e > esp/EFI/BOOT/BOOTX64.EFI
 printf %s $dev");
+        Disc = Shell($@"set -e; cd {Root}; mkdir cd; truncate -s 8M cd.img; mkfs.ext4 -q cd.img
+disc=$(losetup -r -f --show cd.img); mount -o ro $disc cd; printf %s $disc");
     }
 
-    public void Dispose() => Shell($"umount {Root}/data {Root}/esp; partx -d {Device}; losetup -d {Device}; rm -rf {Root}");
+    public void Dispose() => Shell($"umount {Root}/data {Root}/esp {Root}/cd; partx -d {Device}; losetup -d {Device} {Disc}; rm -rf {Root}");
 
     public static string Shell(string script)
     {
