@@ -61,12 +61,13 @@ namespace System.Management
             bool IsCd(string dev) => dev.StartsWith("sr") || Sys(dev, "ro") == "1";
 
             // Each block device and partition, by its /dev name, to the device that holds it.
+            var partitionsOf = devices.ToDictionary(d => d, d => Partitions(d).ToList());
             var owner = new Dictionary<string, string>();
             var partitionObjects = new Dictionary<string, ManagementObject>();
             foreach (string dev in devices)
             {
                 owner[dev] = dev;
-                foreach (string part in Partitions(dev)) owner[part] = dev;
+                foreach (string part in partitionsOf[dev]) owner[part] = dev;
             }
 
             var disks = devices.Where(d => long.TryParse(Sys(d, "size"), out long n) && n > 0 && !IsCd(d))
@@ -82,7 +83,7 @@ namespace System.Management
                     ["Size"] = long.Parse(Sys(dev, "size")) * 512
                 });
                 // A disk with no partition table is its own single partition.
-                var parts = Partitions(dev).DefaultIfEmpty(dev).ToList();
+                var parts = partitionsOf[dev].DefaultIfEmpty(dev).ToList();
                 for (int p = 0; p < parts.Count; p++)
                 {
                     var partition = Add("Win32_DiskPartition", new Dictionary<string, object> { ["DeviceID"] = $"Disk #{index}, Partition #{p}" });
