@@ -29,7 +29,7 @@ public static class PowerShellRunner
             "$ErrorActionPreference='Stop';" + "\r\n" +
             "[Console]::InputEncoding=[System.Text.Encoding]::UTF8;" + "\r\n" +
             "[Console]::OutputEncoding=[System.Text.Encoding]::UTF8;" + "\r\n" +
-            "& $tempScriptPath *> $stdOutPath 2>&1;" + "\r\n" +
+            "& $tempScriptPath *> $stdOutPath;" + "\r\n" +
             "Write-Error 'ENGINE_SCRIPT_VAL: CHECK_DONE' -ErrorAction Continue;" + "\r\n" +
             "Get-Job | Where-Object { $_.Name -match '_ResetJob$' } | Wait-Job -Timeout 180 | Out-Null;" + "\r\n" +
             "$jobErrors=@(Get-Job | Where-Object { $_.Name -match '_ResetJob$' } | Receive-Job -ErrorAction SilentlyContinue -ErrorVariable jobErr);" + "\r\n" +
@@ -61,6 +61,7 @@ public static class PowerShellRunner
         {
             // Exit code 2 is returned when elevation is refused or fails, and no process is
             // started.
+            File.Delete(tempPath);
             return (2, "", "UAC cancelled or elevation failed (Win32Exception user canceled UAC).");
         }
 
@@ -70,7 +71,11 @@ public static class PowerShellRunner
         // never ran.
         string stdOut = File.Exists(stdOutPath) ? await File.ReadAllTextAsync(stdOutPath) : string.Empty;
         string stdErr = File.Exists(stdErrPath) ? await File.ReadAllTextAsync(stdErrPath) : string.Empty;
+        File.Delete(tempPath);
+        File.Delete(stdOutPath);
+        File.Delete(stdErrPath);
 
-        return (proc.ExitCode, stdOut, stdErr);
+        using (proc)
+            return (proc.ExitCode, stdOut, stdErr);
     }
 }

@@ -96,9 +96,9 @@ internal static class GlobalNudge
                 try
                 {
                     IntPtr fgHwnd = GetForegroundWindow();
-                    // From here on, Alt+arrow inside this process is swallowed even when nothing
-                    // moves.
-                    if (fgHwnd == IntPtr.Zero) return (IntPtr)1;
+                    // With no foreground window the key is passed on; from here on, Alt+arrow
+                    // inside this process is swallowed even when nothing moves.
+                    if (fgHwnd == IntPtr.Zero) return CallNextHookEx(_hook, nCode, wParam, lParam);
 
                     GetWindowThreadProcessId(fgHwnd, out uint pid);
                     // Keys aimed at other processes' windows are always passed on untouched.

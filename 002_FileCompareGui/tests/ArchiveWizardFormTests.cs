@@ -19,6 +19,8 @@ public class ArchiveWizardFormTests : IClassFixture<DiskImage>
 
     private ArchiveWizardForm OpenOnImage()
     {
+        // The form awaits its archive work; continuations come back through the message loop.
+        System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var form = new ArchiveWizardForm();
         form.Show();
         var disks = Find<ComboBox>(form, "cboDisks");
@@ -49,7 +51,15 @@ public class ArchiveWizardFormTests : IClassFixture<DiskImage>
         Find<CheckBox>(form, "chkCompress").Checked = compress;
         Find<CheckBox>(form, "chkDryRun").Checked = dry;
         Find<Button>(form, "btnStart").PerformClick();
+        WaitForRun(form);
         return outPath;
+    }
+
+    private static void WaitForRun(Form form)
+    {
+        var start = Find<Button>(form, "btnStart");
+        for (var until = DateTime.Now.AddSeconds(30); !start.Enabled && DateTime.Now < until;) Application.DoEvents();
+        Assert.True(start.Enabled);
     }
 
     // Mono lists a file under the volume root "X\" as "X\/a.txt", so entries come out as
@@ -85,6 +95,17 @@ public class ArchiveWizardFormTests : IClassFixture<DiskImage>
             Assert.Contains($"\"model\": \"{Path.GetFileName(_image.Device)}\"", json);
         }
         finally { File.Delete(drive); }
+    }
+
+    [Fact]
+    public void CancelStopsARunningArchive()
+    {
+        using var form = OpenOnImage();
+        Find<TextBox>(form, "txtOut").Text = Path.Combine(_image.Root, "canceled.cimg");
+        Find<Button>(form, "btnStart").PerformClick();
+        Find<Button>(form, "btnCancel").PerformClick();
+        WaitForRun(form);
+        Assert.Contains("[WARN] Archive canceled by user.", Find<TextBox>(form, "txtLog").Text);
     }
 
     [Fact]
@@ -128,16 +149,25 @@ public class ArchiveWizardFormTests : IClassFixture<DiskImage>
     }
 
     [Fact]
-    public void LayoutToolSelectsByTabThenMovesAndResizesUntilCtrlE()
+    public void LayoutToolIsOffUntilCtrlEThenSelectsByClickOrTabAndMovesAndResizes()
     {
         using var form = new LayoutForm();
         form.Show();
-        var label = Find<Label>(form, "lblOut");
-        Assert.True(form.Press(Keys.Tab));
+        var combo = Find<ComboBox>(form, "cboDisks");
+        typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(combo, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0) });
+        Assert.False(form.Press(Keys.Down));
+        Assert.Equal(52, combo.Top);
+
+        Assert.True(form.Press(Keys.Control | Keys.E));
+        Assert.True(form.Press(Keys.Down));
+        Assert.Equal(53, combo.Top);
+        var label = Find<Label>(form, "lblDisk");
+        Assert.True(form.Press(Keys.Shift | Keys.Tab));
         Assert.True(form.Press(Keys.Right));
         Assert.Equal(17, label.Left);
         form.Press(Keys.Shift | Keys.Down);
-        Assert.Equal(28, label.Top);
+        Assert.Equal(66, label.Top);
         form.Press(Keys.Control | Keys.Right);
         Assert.Equal(121, label.Width);
         Assert.Equal(17, label.Left);

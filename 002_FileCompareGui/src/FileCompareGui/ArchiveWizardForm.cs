@@ -372,107 +372,114 @@ namespace FileCompareGui
                     return;
                 }
 
-                var outDir = Path.GetDirectoryName(outPath);
-                if (!string.IsNullOrEmpty(outDir)) Directory.CreateDirectory(outDir);
-                // Create mode fails on an existing file, so any old archive at this path is
-                // deleted first. It is gone even if this run later fails or is canceled.
-                if (File.Exists(outPath)) File.Delete(outPath);
-                using (var zip = System.IO.Compression.ZipFile.Open(outPath, ZipArchiveMode.Create))
+                // The work runs on a pool thread so the form stays responsive and Cancel is
+                // processed; the log calls marshal back to the UI thread.
+                await Task.Run(() =>
                 {
-                    if (hasPhysicalDisk)
+                    var outDir = Path.GetDirectoryName(outPath);
+                    if (!string.IsNullOrEmpty(outDir)) Directory.CreateDirectory(outDir);
+                    // Create mode fails on an existing file, so any old archive at this path is
+                    // deleted first. It is gone even if this run later fails or is canceled.
+                    if (File.Exists(outPath)) File.Delete(outPath);
+                    using (var zip = System.IO.Compression.ZipFile.Open(outPath, ZipArchiveMode.Create))
                     {
-                        // A boot-code failure is logged and the run goes on, so the archive can be
-                        // data-only even on a physical disk.
-                        try
+                        bool mbrCaptured = false;
+                        if (hasPhysicalDisk)
                         {
-                            if (!IsAdministrator())
+                            // A boot-code failure is logged and the run goes on, so the archive can be
+                            // data-only even on a physical disk.
+                            try
                             {
-                                LogWarn("Not admin: skipping raw MBR capture. Archive will be data-only.");
+                                if (!IsAdministrator())
+                                {
+                                    LogWarn("Not admin: skipping raw MBR capture. Archive will be data-only.");
+                                }
+                                else
+                                {
+                                    var (boot446, sig2) = ReadMbrBootCode(disk.Index);
+                                    AddBytes(zip, "boot/mbr_boot_code_446.bin", boot446, level);
+                                    AddBytes(zip, "boot/mbr_signature_2.bin", sig2, level);
+                                    // _bytesDone is kept in step with every byte written, including
+                                    // the boot entries, but nothing shown reads it.
+                                    _bytesDone += boot446.Length + sig2.Length;
+                                    mbrCaptured = true;
+                                }
                             }
-                            else
+                            catch (Exception ex)
                             {
-                                var (boot446, sig2) = ReadMbrBootCode(disk.Index);
-                                AddBytes(zip, "boot/mbr_boot_code_446.bin", boot446, level);
-                                AddBytes(zip, "boot/mbr_signature_2.bin", sig2, level);
-                                // _bytesDone is kept in step with every byte written, including
-                                // the boot entries, but nothing shown reads it.
-                                _bytesDone += boot446.Length + sig2.Length;
+                                LogWarn($"MBR capture failed, continuing with data-only archive: {ex.Message}");
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            LogWarn($"MBR capture failed, continuing with data-only archive: {ex.Message}");
-                        }
-                    }
-                    else
-                    {
-                        LogInfo("Source disk is optical/virtual; skipping MBR capture and creating a data-only archive.");
-                    }
-
-                    // copy volume files
-                    int fileCount = 0;
-                    var volRoot = vol.Letter + "\\";
-                    foreach (var path in EnumerateAllFiles(volRoot, includeHidden))
-                    {
-                        // Cancellation is checked before each file as well as inside the copy
-                        // loop, so a cancel between files stops at once.
-                        _cts.Token.ThrowIfCancellationRequested();
-                        // Entry paths are relative to the volume root with forward slashes, e.g.
-                        // "E:\docs\a.txt" becomes "data/volume/docs/a.txt".
-                        var rel = path.Substring(volRoot.Length).Replace('\\', '/');
-                        AddFileWithProgress(zip, "data/volume/" + rel, path, level, _cts.Token);
-                        LogInfo($"[VOL] added {rel}");
-                        fileCount++;
-                    }
-                    LogInfo($"Archived {fileCount} file(s) from {volRoot} to data/volume/.");
-
-                    // copy ESP files if enabled
-                    if (includeEsp && hasPhysicalDisk)
-                    {
-                        var esp = FindEspVolumeOnDisk(disk.Index);
-                        if (esp != null)
-                        {
-                            int espFiles = 0;
-                            var espRoot = esp.Letter + "\\";
-                            // Hidden and system files are always taken from the ESP whatever the
-                            // checkbox says, since the layout there is driven by firmware, not
-                            // user visibility.
-                            foreach (var path in EnumerateAllFiles(espRoot, includeHidden: true))
-                            {
-                                _cts.Token.ThrowIfCancellationRequested();
-                                var rel = path.Substring(espRoot.Length).Replace('\\', '/');
-                                AddFileWithProgress(zip, "data/esp/" + rel, path, level, _cts.Token);
-                                LogInfo($"[ESP] added {rel}");
-                                espFiles++;
-                            }
-                            LogInfo($"Archived {espFiles} ESP file(s) from {espRoot} to data/esp/.");
                         }
                         else
                         {
-                            LogWarn("ESP not found on this disk.");
+                            LogInfo("Source disk is optical/virtual; skipping MBR capture and creating a data-only archive.");
                         }
-                    }
-                    else if (includeEsp && !hasPhysicalDisk)
-                    {
-                        LogWarn("ESP capture requested but source is optical/virtual; skipping ESP.");
-                    }
 
-                    // notes
-                    var notes = new
-                    {
-                        createdUtc = DateTime.UtcNow,
-                        disk = new { index = disk.Index, model = disk.Model, sizeBytes = disk.SizeBytes },
-                        source = new { letter = vol.Letter, label = vol.Label, fs = vol.FileSystem },
-                        capture = new { mbr = (hasPhysicalDisk && IsAdministrator()), esp = (includeEsp && hasPhysicalDisk) },
-                        compression = (level == CompressionLevel.NoCompression ? "NoCompression" : "Optimal"),
-                        tool = ToolVersion
-                    };
-                    var notesBytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(notes, new JsonSerializerOptions { WriteIndented = true }));
-                    AddBytes(zip, "notes.json", notesBytes, level);
-                    _bytesDone += notesBytes.Length;
+                        // copy volume files
+                        int fileCount = 0;
+                        var volRoot = vol.Letter + "\\";
+                        foreach (var path in EnumerateAllFiles(volRoot, includeHidden))
+                        {
+                            // Cancellation is checked before each file as well as inside the copy
+                            // loop, so a cancel between files stops at once.
+                            _cts.Token.ThrowIfCancellationRequested();
+                            // Entry paths are relative to the volume root with forward slashes, e.g.
+                            // "E:\docs\a.txt" becomes "data/volume/docs/a.txt".
+                            var rel = path.Substring(volRoot.Length).Replace('\\', '/');
+                            AddFileWithProgress(zip, "data/volume/" + rel, path, level, _cts.Token);
+                            LogInfo($"[VOL] added {rel}");
+                            fileCount++;
+                        }
+                        LogInfo($"Archived {fileCount} file(s) from {volRoot} to data/volume/.");
 
-                    LogSuccess("Archive created.");
-                }
+                        // copy ESP files if enabled
+                        if (includeEsp && hasPhysicalDisk)
+                        {
+                            var esp = FindEspVolumeOnDisk(disk.Index);
+                            if (esp != null)
+                            {
+                                int espFiles = 0;
+                                var espRoot = esp.Letter + "\\";
+                                // Hidden and system files are always taken from the ESP whatever the
+                                // checkbox says, since the layout there is driven by firmware, not
+                                // user visibility.
+                                foreach (var path in EnumerateAllFiles(espRoot, includeHidden: true))
+                                {
+                                    _cts.Token.ThrowIfCancellationRequested();
+                                    var rel = path.Substring(espRoot.Length).Replace('\\', '/');
+                                    AddFileWithProgress(zip, "data/esp/" + rel, path, level, _cts.Token);
+                                    LogInfo($"[ESP] added {rel}");
+                                    espFiles++;
+                                }
+                                LogInfo($"Archived {espFiles} ESP file(s) from {espRoot} to data/esp/.");
+                            }
+                            else
+                            {
+                                LogWarn("ESP not found on this disk.");
+                            }
+                        }
+                        else if (includeEsp && !hasPhysicalDisk)
+                        {
+                            LogWarn("ESP capture requested but source is optical/virtual; skipping ESP.");
+                        }
+
+                        // notes
+                        var notes = new
+                        {
+                            createdUtc = DateTime.UtcNow,
+                            disk = new { index = disk.Index, model = disk.Model, sizeBytes = disk.SizeBytes },
+                            source = new { letter = vol.Letter, label = vol.Label, fs = vol.FileSystem },
+                            capture = new { mbr = mbrCaptured, esp = (includeEsp && hasPhysicalDisk) },
+                            compression = (level == CompressionLevel.NoCompression ? "NoCompression" : "Optimal"),
+                            tool = ToolVersion
+                        };
+                        var notesBytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(notes, new JsonSerializerOptions { WriteIndented = true }));
+                        AddBytes(zip, "notes.json", notesBytes, level);
+                        _bytesDone += notesBytes.Length;
+
+                        LogSuccess("Archive created.");
+                    }
+                });
             }
             catch (OperationCanceledException) { LogWarn("Archive canceled by user."); }
             catch (Exception ex) { LogErr("Archive failed: " + ex.ToString()); }
@@ -503,7 +510,7 @@ namespace FileCompareGui
             cboDisks.Enabled = !running;
             cboVolumes.Enabled = !running;
             chkIncludeHidden.Enabled = !running;
-            chkIncludeEsp.Enabled = !running;
+            chkIncludeEsp.Enabled = !running && IsAdministrator();
             chkCompress.Enabled = !running;
             chkDryRun.Enabled = !running;
 
@@ -760,7 +767,11 @@ namespace FileCompareGui
         }
 
         // ===== UI helpers =====
-        private void Log(string text) => txtLog.AppendText(text + (text.EndsWith("\r\n") ? "" : "\r\n"));
+        private void Log(string text)
+        {
+            if (InvokeRequired) { Invoke((Action)(() => Log(text))); return; }
+            txtLog.AppendText(text + (text.EndsWith("\r\n") ? "" : "\r\n"));
+        }
         private void LogInfo(string t) => Log("[INFO] " + t);
         private void LogWarn(string t) => Log("[WARN] " + t);
         private void LogErr(string t) => Log("[ERROR] " + t);
@@ -922,8 +933,8 @@ namespace FileCompareGui
 
         // =========== Layout Tool nudge control and edit enabled states =======
         // Track which control is currently manipulated by the layout tool
-        // Edit-mode toggle: Ctrl+E
-        private bool _layoutEditEnabled = true;
+        // Edit-mode toggle: Ctrl+E; off at start, so keys reach the focused control
+        private bool _layoutEditEnabled = false;
 
         /// <summary>
         /// Arrow keys and Tab are caught here, before child controls see them. While edit mode is
