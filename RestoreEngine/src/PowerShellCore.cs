@@ -10,12 +10,10 @@ namespace RestoreEngine;
 public static class PowerShellCore
 {
     // Carriage return (U+000D) — marker for multiline #GPT_PROMPT blocks.
-    private static readonly string CR =
-        "" + Convert.ToChar(13);
+    private static readonly string CR = "\r";
 
     // Line feed (U+000A)
-    private static readonly string LF =
-        "" + Convert.ToChar(10);
+    private static readonly string LF = "\n";
 
     private static readonly string OpenCr =
         "#GPT_PROMPT_START" + CR;
@@ -91,7 +89,7 @@ public static class PowerShellCore
         int i;
         // Matches any marker that starts with "{{DISK_INDEX" and ends at the next "}}". For
         // example, "{{DISK_INDEX}}" with index 2 becomes "2".
-        while ((i = content.IndexOf("{{" + "DISK_INDEX", StringComparison.Ordinal)) >= 0)
+        while ((i = content.IndexOf("{{DISK_INDEX", StringComparison.Ordinal)) >= 0)
         {
             int j = content.IndexOf("}}", i, StringComparison.Ordinal);
             // A marker with no closing braces stops the loop, so that text and any later markers
