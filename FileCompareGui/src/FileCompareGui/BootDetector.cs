@@ -25,10 +25,8 @@ public static class BootDetector
             string root = Path.GetPathRoot(full);
             if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root)) return result;
 
-            string rootPath = root;
-
             // UEFI signals
-            string efiBoot = Path.Combine(rootPath, "EFI", "BOOT");
+            string efiBoot = Path.Combine(root, "EFI", "BOOT");
             if (Directory.Exists(efiBoot))
             {
                 string[] probes = new string[]
@@ -37,8 +35,7 @@ public static class BootDetector
                     "BOOTARM.EFI", "BOOTARM64.EFI"
                 };
 
-                int i;
-                for (i = 0; i < probes.Length; i++)
+                for (int i = 0; i < probes.Length; i++)
                 {
                     string p = Path.Combine(efiBoot, probes[i]);
                     // The first file found settles it; the order of the probes does not matter.
@@ -52,12 +49,12 @@ public static class BootDetector
 
             // Legacy signals
             bool legacy =
-                File.Exists(Path.Combine(rootPath, "BOOTMGR")) ||
-                File.Exists(Path.Combine(rootPath, "NTLDR")) ||
-                File.Exists(Path.Combine(rootPath, "IO.SYS")) ||
-                File.Exists(Path.Combine(rootPath, "ldlinux.sys")) ||
-                File.Exists(Path.Combine(rootPath, "grldr")) ||
-                Directory.Exists(Path.Combine(rootPath, "boot", "grub"));
+                File.Exists(Path.Combine(root, "BOOTMGR")) ||
+                File.Exists(Path.Combine(root, "NTLDR")) ||
+                File.Exists(Path.Combine(root, "IO.SYS")) ||
+                File.Exists(Path.Combine(root, "ldlinux.sys")) ||
+                File.Exists(Path.Combine(root, "grldr")) ||
+                Directory.Exists(Path.Combine(root, "boot", "grub"));
 
             if (legacy) result.LegacyLikely = true;
 
