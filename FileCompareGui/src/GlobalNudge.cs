@@ -118,7 +118,7 @@ internal static class GlobalNudge
                     // Fall back to the form's ActiveControl if cursor is over the form itself
                     if (target is Form)
                     {
-                        var active = ((ContainerControl)form).ActiveControl;
+                        var active = form.ActiveControl;
                         if (active != null) target = active;
                     }
 
