@@ -603,11 +603,11 @@ namespace FileCompareGui
         /// </summary>
         private static (byte[] boot446, byte[] sig2) ReadMbrBootCode(int diskIndex)
         {
-            var svcName = @"\\.\PhysicalDrive" + diskIndex;
+            var devicePath = @"\\.\PhysicalDrive" + diskIndex;
             // Opening a \\.\PhysicalDriveN path normally needs elevation, which is why every
             // caller checks IsAdministrator first; FileShare.ReadWrite lets the open succeed while
             // the disk is mounted and in use.
-            using var fs = new FileStream(svcName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var fs = new FileStream(devicePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             var buf = new byte[512];
             int n = fs.Read(buf, 0, 512);
             // A single Read may legally return fewer bytes than asked; a short read here is
@@ -1109,9 +1109,9 @@ namespace FileCompareGui
             {
                 checkboxTarget.AutoSize = !checkboxTarget.AutoSize;
             }
-            else if (_nudgeTarget is GroupBox groupbookTarget)
+            else if (_nudgeTarget is GroupBox groupBoxTarget)
             {
-                groupbookTarget.AutoSize = !groupbookTarget.AutoSize;
+                groupBoxTarget.AutoSize = !groupBoxTarget.AutoSize;
             }
             RedrawSelectionFrame(_nudgeTarget);
             return true;
