@@ -381,7 +381,7 @@ namespace FileCompareGui
                     // Create mode fails on an existing file, so any old archive at this path is
                     // deleted first. It is gone even if this run later fails or is canceled.
                     if (File.Exists(outPath)) File.Delete(outPath);
-                    using (var zip = System.IO.Compression.ZipFile.Open(outPath, ZipArchiveMode.Create))
+                    using (var zip = ZipFile.Open(outPath, ZipArchiveMode.Create))
                     {
                         bool mbrCaptured = false;
                         if (hasPhysicalDisk)
@@ -741,8 +741,7 @@ namespace FileCompareGui
         // Heuristic: find ESP among volumes on the same physical disk: first volume that has an \EFI folder
         private static LogicalVolumeInfo? FindEspVolumeOnDisk(int diskIndex)
         {
-            var vols = EnumerateLogicalVolumesForDisk(diskIndex);
-            foreach (var v in vols)
+            foreach (var v in EnumerateLogicalVolumesForDisk(diskIndex))
             {
                 try
                 {
@@ -1016,8 +1015,7 @@ namespace FileCompareGui
                     // If the control supports AutoSize, switch it off so sizes stick
                     try
                     {
-                        var t = _nudgeTarget.GetType();
-                        var autoSizeProp = t.GetProperty("AutoSize");
+                        var autoSizeProp = _nudgeTarget.GetType().GetProperty("AutoSize");
                         if (autoSizeProp != null && autoSizeProp.CanRead && autoSizeProp.CanWrite &&
                             autoSizeProp.PropertyType == typeof(bool))
                         {
@@ -1091,7 +1089,7 @@ namespace FileCompareGui
             // If the target is not in the list, IndexOf returns -1 and is clamped to 0. With 5
             // items and i=0, Shift+Tab gives (0-1+5)%5 = 4, wrapping to the last item, which is
             // the form.
-            int i = Math.Max(0, all.IndexOf((Control?)_nudgeTarget ?? this));
+            int i = Math.Max(0, all.IndexOf(_nudgeTarget ?? this));
             int next = (keyData == Keys.Tab) ? (i + 1) % all.Count : (i - 1 + all.Count) % all.Count;
 
             SetNudgeTarget(all[next]);
