@@ -49,7 +49,7 @@ namespace FileCompareGui
 
             InitializeComponents();
 
-            // Periodic check & UI tweaks that run when form loads
+            // Admin check & UI tweaks that run when form loads
             Load += (s, e) =>
             {
                 // The admin check runs on load. ESP capture is disabled here, but boot-code
@@ -94,7 +94,7 @@ namespace FileCompareGui
         private ComboBox cboDisks = null!;
 
         private Label lblVol = null!;
-        private ComboBox cboVolumes = null!; // logical volumes cfor chosen disk (letters)
+        private ComboBox cboVolumes = null!; // logical volumes for chosen disk (letters)
 
         private CheckBox chkIncludeHidden = null!;
         private CheckBox chkIncludeEsp = null!;
@@ -108,7 +108,7 @@ namespace FileCompareGui
 
         private void InitializeComponents()
         {
-            // Top row: Output file (label moved to x=16)
+            // Top row: Output file
             lblOut = new Label() { Name = "lblOut", Left = LEFT_LABEL, Top = 18, Width = 120, Height = 23, AutoSize = false, Text = "Output" };
             txtOut = new TextBox() { Name = "txtOut", Left = LEFT_FIELD, Top = 14, Width = FIELD_W, Height = 31 };
             btnBrowseOut = new Button() { Name = "btnBrowseOut", Left = 760, Top = 12, Width = 100, Height = BTN_H, Text = "Browse", FlatStyle = FlatStyle.System, UseVisualStyleBackColor = true };
@@ -745,7 +745,7 @@ namespace FileCompareGui
             {
                 try
                 {
-                    // STRONGER TEST: look for \EFI folder marker
+                    // Look for \EFI folder marker
                     var root = v.Letter + "\\";
                     bool looksEsp = Directory.Exists(Path.Combine(root, "EFI")) ||
                         Directory.Exists(Path.Combine(root, "efi"));
@@ -958,9 +958,7 @@ namespace FileCompareGui
         if (!_layoutEditEnabled)
             return base.ProcessCmdKey(ref msg, keyData);
 
-        // ===== Arrow nudge handling (simple and unambiguous) =====
         // ===== Arrow / Ctrl+Arrow nudge handling (panel → margin, auto-size → off) =====
-        // ===== Arrow / Ctrl-ONLY precision resizing =====
         if (_layoutEditEnabled &&
             _nudgeTarget != null &&
             ((keyData & Keys.KeyCode) == Keys.Left ||
